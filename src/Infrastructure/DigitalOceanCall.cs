@@ -14,8 +14,8 @@ internal sealed record DigitalOceanCall(
     object? Body,
     bool InvalidInputIsFinal)
 {
-    public static DigitalOceanCall Get(string operation, string path, IReadOnlyList<KeyValuePair<string, string>> query) =>
-        new(HttpMethod.Get, operation, path, query, Body: null, InvalidInputIsFinal: false);
+    public static DigitalOceanCall Get(string operation, string path, IReadOnlyList<KeyValuePair<string, string>>? query = null) =>
+        new(HttpMethod.Get, operation, path, query ?? [], Body: null, InvalidInputIsFinal: false);
     public static DigitalOceanCall Probe(string operation, string path, IReadOnlyList<KeyValuePair<string, string>> query) =>
         new(HttpMethod.Get, operation, path, query, Body: null, InvalidInputIsFinal: true);
     /// <summary>
@@ -28,8 +28,8 @@ internal sealed record DigitalOceanCall(
     public static DigitalOceanCall Replace(string operation, string path, object body) =>
         new(HttpMethod.Put, operation, path, [], body, InvalidInputIsFinal: true);
     /// <summary>
-    /// Delete takes a body, not query parameters.
+    /// Delete sends neither a body nor query parameters: the path names what goes.
     /// </summary>
-    public static DigitalOceanCall Delete(string operation, string path, object body) =>
-        new(HttpMethod.Delete, operation, path, [], body, InvalidInputIsFinal: false);
+    public static DigitalOceanCall Delete(string operation, string path) =>
+        new(HttpMethod.Delete, operation, path, [], Body: null, InvalidInputIsFinal: false);
 }

@@ -50,3 +50,17 @@ internal sealed record DigitalOceanFirewallEndpointWire(
     [property: JsonPropertyName("addresses")] [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? Addresses,
     [property: JsonPropertyName("tags")] [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? Tags,
     [property: JsonPropertyName("load_balancer_uids")] [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? LoadBalancerUids);
+
+/// <summary>
+/// Droplet ids bind as long. Nothing here is skipped on write, so unset members go out as JSON
+/// null.
+/// </summary>
+internal sealed record DigitalOceanFirewallWire(
+    [property: JsonPropertyName("id")] string? Id,
+    [property: JsonPropertyName("name")] string? Name,
+    [property: JsonPropertyName("droplet_ids")]
+    IReadOnlyList<long>? DropletIds,
+    [property: JsonPropertyName("inbound_rules")]
+    IReadOnlyList<DigitalOceanFirewallRuleWire>? InboundRules,
+    [property: JsonPropertyName("outbound_rules")]
+    IReadOnlyList<DigitalOceanFirewallRuleWire>? OutboundRules);
