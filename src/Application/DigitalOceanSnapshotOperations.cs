@@ -125,15 +125,16 @@ internal sealed class DigitalOceanSnapshotOperations
         {
             // Only the intent was kept, so the rebuild may or may not have started before the
             // earlier attempt stopped: the droplet's actions tell, and no rebuild is started twice.
+            // One that errored restored nothing, so it counts as none and a new one is started.
             var rebuilds = await api.ListRebuildsAsync(droplet.Id, since, ct);
             if (rebuilds.Failure is { } listFailed)
             {
                 return DigitalOceanDropletAccess.ActionFor(listFailed);
             }
 
-            if (rebuilds.Value.Count > 0)
+            if (rebuilds.Value.FirstOrDefault(action => action.State != DigitalOceanActionState.Errored) is { } rebuild)
             {
-                await KeepAsync(serviceId, rebuilds.Value[0], droplet.Name, ct);
+                await KeepAsync(serviceId, rebuild, droplet.Name, ct);
                 return PanelActionResult.AlreadyDone();
             }
         }
