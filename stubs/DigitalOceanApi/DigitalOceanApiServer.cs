@@ -67,7 +67,7 @@ public sealed class DigitalOceanApiServer : IAsyncDisposable
         v2.MapGet("/droplets", (HttpRequest request) =>
             Ok(cloud.ListDroplets(request.Query["tag_name"].FirstOrDefault(), Paging(request))));
         v2.MapPost("/droplets", async (HttpRequest request) =>
-            Ok(cloud.CreateDroplet(await BodyAsync(request), id => Link(request, "/v2/actions/" + id)), 202));
+            Ok(cloud.CreateDroplet(await BodyAsync(request)), 202));
         v2.MapGet("/droplets/{id:long}", (long id) => Ok(cloud.GetDroplet(id)));
         v2.MapDelete("/droplets/{id:long}", (long id) => NoContent(() => cloud.DeleteDroplet(id)));
         v2.MapPost("/droplets/{id:long}/actions", async (long id, HttpRequest request) =>

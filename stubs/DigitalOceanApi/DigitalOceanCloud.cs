@@ -61,15 +61,12 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
         public JsonObject Image { get; set; } = [];
         public string[] Tags { get; init; } = [];
         public string[] Features { get; init; } = [];
-        public string? VpcUuid { get; init; }
-        public DateTimeOffset CreatedAt { get; init; }
 
         /// <summary>The spans in which it ran; the last one is open while it runs.</summary>
         public List<(DateTimeOffset From, DateTimeOffset? To)> Runs { get; } = [];
     }
 
-    private sealed record Snapshot(long Id, string Name, long DropletId, string Region, DateTimeOffset CreatedAt,
-        double SizeGigabytes, int MinDiskSize);
+    private sealed record Snapshot(long Id, string Name, long DropletId, DateTimeOffset CreatedAt, double SizeGigabytes);
 
     private sealed record CloudAction(long Id, long DropletId, string Type, DateTimeOffset StartedAt,
         DateTimeOffset CompletesAt, Action<Droplet, DateTimeOffset> Effect)
@@ -77,7 +74,7 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
         public bool Completed { get; set; }
     }
 
-    public JsonObject CreateDroplet(JsonObject body, Func<long, string> actionLink)
+    public JsonObject CreateDroplet(JsonObject body)
     {
         string name = Text(body, "name") is { Length: > 0 } given ? given : throw Refuse("name is required");
         DigitalOceanCatalogueRegion region = DigitalOceanCatalogue.Regions.FirstOrDefault(r => r.Slug == Text(body, "region"))
@@ -93,8 +90,6 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
                 Image = Show(image),
                 Tags = body["tags"] is JsonArray tags ? [.. tags.Select(tag => tag!.GetValue<string>())] : [],
                 Features = [.. new[] { "ipv6", "monitoring", "backups" }.Where(feature => Flag(body, feature))],
-                VpcUuid = Text(body, "vpc_uuid"),
-                CreatedAt = now,
             };
             _droplets[droplet.Id] = droplet;
             CloudAction create = Start(droplet, "create", now, (d, at) => Power(d, Active, at));
@@ -103,10 +98,7 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
                 ["droplet"] = Show(droplet),
                 ["links"] = new JsonObject
                 {
-                    ["actions"] = new JsonArray(new JsonObject
-                    {
-                        ["id"] = create.Id, ["rel"] = "create", ["href"] = actionLink(create.Id),
-                    }),
+                    ["actions"] = new JsonArray(new JsonObject { ["id"] = create.Id, ["rel"] = "create" }),
                 },
             };
         }
@@ -153,7 +145,7 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
             {
                 "power_on" or "reboot" => (d, at) => Power(d, Active, at),
                 "shutdown" or "power_off" => (d, at) => Power(d, Off, at),
-                "resize" => Resize(Offered(Text(body, "size"), droplet.Region.Slug), Flag(body, "disk")),
+                "resize" => Resize(droplet, Offered(Text(body, "size"), droplet.Region.Slug), Flag(body, "disk")),
                 "snapshot" => TakeSnapshot(Text(body, "name") is { Length: > 0 } name ? name : throw Refuse("name is required")),
                 "rebuild" => Rebuild(OwnSnapshot(droplet, body["image"])),
                 _ => throw Refuse("the action type is not known"),
@@ -218,25 +210,16 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
         if (Text(body, "name") is not { Length: > 0 }) throw Refuse("name is required");
         lock (_gate)
         {
-            DateTimeOffset now = Settle();
-            string createdAt = Stamp(now);
-            if (id is not null)
-            {
-                createdAt = _firewalls.TryGetValue(id, out JsonObject? kept)
-                    ? kept["created_at"]!.GetValue<string>()
-                    : throw DigitalOceanCloudException.NotFound();
-            }
-
+            if (id is not null && !_firewalls.ContainsKey(id)) throw DigitalOceanCloudException.NotFound();
             id ??= Guid.NewGuid().ToString("D");
             // The rules, droplets and tags are kept as they were sent.
             var firewall = new JsonObject
             {
-                ["id"] = id, ["name"] = Text(body, "name"), ["status"] = "succeeded", ["created_at"] = createdAt,
+                ["id"] = id, ["name"] = Text(body, "name"),
                 ["inbound_rules"] = body["inbound_rules"]?.DeepClone() ?? new JsonArray(),
                 ["outbound_rules"] = body["outbound_rules"]?.DeepClone() ?? new JsonArray(),
                 ["droplet_ids"] = body["droplet_ids"]?.DeepClone() ?? new JsonArray(),
                 ["tags"] = body["tags"]?.DeepClone() ?? new JsonArray(),
-                ["pending_changes"] = new JsonArray(),
             };
             _firewalls[id] = firewall;
             return new JsonObject { ["firewall"] = firewall.DeepClone() };
@@ -291,31 +274,26 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
                 }
             }
 
-            return new JsonObject
-            {
-                ["status"] = "success",
-                ["data"] = new JsonObject { ["resultType"] = "matrix", ["result"] = result },
-            };
+            return new JsonObject { ["data"] = new JsonObject { ["result"] = result } };
         }
     }
 
     public static JsonObject Show(DigitalOceanCatalogueSize size) => new()
     {
         ["slug"] = size.Slug, ["memory"] = size.Memory, ["vcpus"] = size.Vcpus, ["disk"] = size.Disk,
-        ["transfer"] = size.Transfer, ["price_monthly"] = size.PriceMonthly, ["available"] = size.Available,
+        ["transfer"] = size.Transfer, ["available"] = size.Available,
         ["regions"] = new JsonArray([.. size.Regions.Select(region => (JsonNode)region)]),
     };
 
     public static JsonObject Show(DigitalOceanCatalogueRegion region) => new()
     {
         ["slug"] = region.Slug, ["name"] = region.Name, ["available"] = region.Available,
-        ["sizes"] = new JsonArray([.. region.Sizes.Select(size => (JsonNode)size)]),
     };
 
     public static JsonObject Show(DigitalOceanCatalogueImage image) => new()
     {
-        ["id"] = image.Id, ["slug"] = image.Slug, ["name"] = image.Name, ["distribution"] = image.Distribution,
-        ["public"] = image.Public, ["status"] = image.Status, ["type"] = image.Type,
+        ["slug"] = image.Slug, ["name"] = image.Name, ["distribution"] = image.Distribution,
+        ["public"] = image.Public, ["status"] = image.Status,
     };
 
     private static DigitalOceanCloudException Refuse(string message) => DigitalOceanCloudException.Unprocessable(message);
@@ -348,16 +326,21 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
             Math.Max(0, ((run.To is { } to && to < until ? to : until) - run.From).TotalSeconds));
     }
 
-    private static Action<Droplet, DateTimeOffset> Resize(DigitalOceanCatalogueSize size, bool disk) => (droplet, _) =>
+    /// <summary>Refused as the platform refuses it: the droplet must be off, and its disk cannot shrink.</summary>
+    private static Action<Droplet, DateTimeOffset> Resize(Droplet droplet, DigitalOceanCatalogueSize size, bool disk)
     {
-        droplet.Size = size;
-        if (disk) droplet.Disk = size.Disk;
-    };
+        if (droplet.Status != Off) throw Refuse("the droplet must be off before a resize");
+        if (disk && size.Disk < droplet.Disk) throw Refuse("the disk of a droplet cannot shrink");
+        return (resized, _) =>
+        {
+            resized.Size = size;
+            if (disk) resized.Disk = size.Disk;
+        };
+    }
 
     private Action<Droplet, DateTimeOffset> TakeSnapshot(string name) => (droplet, at) =>
     {
-        var snapshot = new Snapshot(++_lastId, name, droplet.Id, droplet.Region.Slug, at,
-            Math.Round(droplet.Disk * guestLoad, 2), droplet.Disk);
+        var snapshot = new Snapshot(++_lastId, name, droplet.Id, at, Math.Round(droplet.Disk * guestLoad, 2));
         _snapshots[snapshot.Id] = snapshot;
     };
 
@@ -409,40 +392,32 @@ internal sealed class DigitalOceanCloud(TimeProvider time, TimeSpan actionTime, 
         long host = droplet.Id % 250 + 1;
         var v6 = new JsonArray();
         if (droplet.Features.Contains("ipv6"))
-            v6.Add(new JsonObject { ["ip_address"] = $"2001:db8::{host:x}", ["netmask"] = 64, ["type"] = "public" });
+            v6.Add(new JsonObject { ["ip_address"] = $"2001:db8::{host:x}", ["type"] = "public" });
         return new JsonObject
         {
-            ["id"] = droplet.Id, ["name"] = droplet.Name, ["memory"] = droplet.Size.Memory, ["vcpus"] = droplet.Size.Vcpus,
+            ["id"] = droplet.Id, ["name"] = droplet.Name, ["memory"] = droplet.Size.Memory,
             ["disk"] = droplet.Disk, ["locked"] = Locked(droplet), ["status"] = droplet.Status,
-            ["created_at"] = Stamp(droplet.CreatedAt), ["features"] = new JsonArray([.. droplet.Features.Select(f => (JsonNode)f)]),
+            ["features"] = new JsonArray([.. droplet.Features.Select(f => (JsonNode)f)]),
             ["image"] = droplet.Image.DeepClone(), ["size"] = Show(droplet.Size), ["size_slug"] = droplet.Size.Slug,
             ["networks"] = new JsonObject
             {
-                ["v4"] = new JsonArray(new JsonObject
-                {
-                    ["ip_address"] = $"203.0.113.{host}", ["netmask"] = "255.255.255.0", ["type"] = "public",
-                }),
+                ["v4"] = new JsonArray(new JsonObject { ["ip_address"] = $"203.0.113.{host}", ["type"] = "public" }),
                 ["v6"] = v6,
             },
             ["region"] = new JsonObject { ["slug"] = droplet.Region.Slug, ["name"] = droplet.Region.Name },
             ["tags"] = new JsonArray([.. droplet.Tags.Select(tag => (JsonNode)tag)]),
-            ["vpc_uuid"] = droplet.VpcUuid,
         };
     }
 
-    private JsonObject Show(CloudAction action) => new()
+    private static JsonObject Show(CloudAction action) => new()
     {
         ["id"] = action.Id, ["status"] = action.Completed ? "completed" : "in-progress", ["type"] = action.Type,
-        ["started_at"] = Stamp(action.StartedAt), ["completed_at"] = action.Completed ? Stamp(action.CompletesAt) : null,
-        ["resource_id"] = action.DropletId, ["resource_type"] = "droplet",
-        ["region_slug"] = _droplets.TryGetValue(action.DropletId, out Droplet? droplet) ? droplet.Region.Slug : null,
+        ["started_at"] = Stamp(action.StartedAt),
     };
 
     private static JsonObject Show(Snapshot snapshot) => new()
     {
         ["id"] = snapshot.Id, ["name"] = snapshot.Name, ["created_at"] = Stamp(snapshot.CreatedAt),
-        ["regions"] = new JsonArray(snapshot.Region), ["resource_id"] = snapshot.DropletId.ToString(CultureInfo.InvariantCulture),
-        ["resource_type"] = "droplet", ["min_disk_size"] = snapshot.MinDiskSize, ["size_gigabytes"] = snapshot.SizeGigabytes,
-        ["type"] = "snapshot",
+        ["size_gigabytes"] = snapshot.SizeGigabytes, ["type"] = "snapshot",
     };
 }
