@@ -10,14 +10,17 @@ public sealed class CatalogueJobTests(OwnDigitalOceanApi stand) : IClassFixture<
     [Fact]
     public async Task Connection_test_counts_the_account_droplets()
     {
-        await _panel.SendAsync(HttpMethod.Post, "droplets",
-            """{"name":"counted","region":"nyc3","size":"s-1vcpu-1gb","image":"debian-12-x64"}""");
-        int total = (await _panel.SendAsync(HttpMethod.Get, "droplets?per_page=1"))["meta"]!["total"]!.GetValue<int>();
+        await using var api = await DigitalOceanPanel.StartAsync();
+        var panel = new DigitalOceanPanel(api.Port);
+        for (int i = 0; i < 3; i++)
+        {
+            await panel.SendAsync(HttpMethod.Post, "droplets", """{"name":"counted","region":"nyc3","size":"s-1vcpu-1gb","image":"debian-12-x64"}""");
+        }
 
-        var result = await _panel.Provider.TestServerConnectionAsync(new(_panel.Server), default);
+        var result = await panel.Provider.TestServerConnectionAsync(new(panel.Server), default);
 
         Assert.True(result.IsConnected);
-        Assert.Equal(total, result.AccountCount);
+        Assert.Equal(3, result.AccountCount);
     }
 
     [Fact]

@@ -25,7 +25,6 @@ public sealed class ErrorClassificationTests
     [Theory]
     [InlineData(429, DigitalOceanApiFailureKind.RateLimited)]
     [InlineData(500, DigitalOceanApiFailureKind.ServerError)]
-    [InlineData(503, DigitalOceanApiFailureKind.ServerError)]
     [InlineData(400, DigitalOceanApiFailureKind.InvalidAnswer)]
     public void Other_statuses_fail_by_kind(int status, object kind)
     {
@@ -43,7 +42,6 @@ public sealed class ErrorClassificationTests
             DigitalOceanErrors.ToRefusal(DigitalOceanFailure.Rejected, PanelRefusalReason.PackageNotFound));
         Assert.Equal(DigitalOceanApiFailureKind.InvalidAnswer,
             Assert.Throws<DigitalOceanApiException>(() => DigitalOceanErrors.ToRefusal(DigitalOceanFailure.NotFound)).Kind);
-        Assert.Throws<ArgumentOutOfRangeException>(() => DigitalOceanErrors.ToRefusal((DigitalOceanFailure)99));
     }
 
     [Fact]

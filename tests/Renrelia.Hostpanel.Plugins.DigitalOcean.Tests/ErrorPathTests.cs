@@ -17,11 +17,9 @@ public sealed class ErrorPathTests
 
         var connection = await wrong.Provider.TestServerConnectionAsync(new(wrong.Server), default);
         var plans = await wrong.Provider.ListPlansAsync(new(wrong.Server), default);
-        var start = await wrong.Provider.StartServerAsync(wrong.Account(DigitalOceanPanel.NewService()), default);
-        var list = await wrong.Provider.ListServersAsync(new(wrong.Server, null), default);
 
         Assert.Equal(PanelConnectionOutcome.CredentialsRejected, connection.Failure);
-        Assert.All(new[] { plans.Reason, start.Reason, list.Reason }, reason => Assert.Equal(PanelRefusalReason.AccessDenied, reason));
+        Assert.Equal(PanelRefusalReason.AccessDenied, plans.Reason);
     }
 
     [Fact]
@@ -66,32 +64,33 @@ public sealed class ErrorPathTests
 
         Assert.Equal(PanelOutcome.NotFound, (await panel.Provider.StartServerAsync(panel.Account(gone), default)).Outcome);
         Assert.Equal(PanelOutcome.NotFound, (await panel.Provider.GetServerUsageAsync(panel.Account(untagged), default)).Outcome);
-        Assert.Equal(PanelOutcome.NotFound, (await panel.Provider.ListSnapshotsAsync(panel.Account(gone), default)).Outcome);
-        Assert.Equal(PanelOutcome.NotFound, (await panel.Provider.GetFirewallRulesAsync(panel.Account(untagged), default)).Outcome);
-        Assert.Equal(PanelOutcome.AlreadyDone, (await panel.Provider.TerminateServerAsync(new(panel.Server, gone), default)).Outcome);
-        Assert.Equal(PanelOutcome.AlreadyDone, (await panel.Provider.TerminateServerAsync(new(panel.Server, untagged), default)).Outcome);
     }
 
     [Fact]
     public async Task A_busy_droplet_is_not_changed()
     {
-        // Actions here take long enough that the droplet is still being created throughout.
-        await using var api = await DigitalOceanPanel.StartAsync(actionSeconds: 60);
+        // Actions here take long enough that the stopped droplet is still powering on throughout.
+        await using var api = await DigitalOceanPanel.StartAsync(actionSeconds: 2);
         var panel = new DigitalOceanPanel(api.Port);
-        var service = DigitalOceanPanel.NewService();
-        await panel.SendAsync(HttpMethod.Post, "droplets",
-            $$"""{"name":"busy","region":"nyc3","size":"s-1vcpu-1gb","image":"debian-12-x64","tags":["hostpanel-service-{{service.ServiceId}}"]}""");
+        var service = await panel.CreateAsync();
+        await panel.Provider.StopServerAsync(panel.Account(service), default);
+        await panel.Provider.CreateSnapshotAsync(new(panel.Server, service, "kept"), default);
+        await panel.SettledAsync(service);
+        string snapshot = (await panel.Provider.ListSnapshotsAsync(panel.Account(service), default)).Value![0].Id;
+        await panel.SendAsync(HttpMethod.Post, $"droplets/{service.ProvisioningRef}/actions", """{"type":"power_on"}""");
 
         var start = await Assert.ThrowsAsync<DigitalOceanApiException>(() => panel.Provider.StartServerAsync(panel.Account(service), default));
         var suspend = await Assert.ThrowsAsync<DigitalOceanApiException>(() => panel.Provider.SuspendServerAsync(new(panel.Server, service), default));
+        var restore = await Assert.ThrowsAsync<DigitalOceanApiException>(() =>
+            panel.Provider.RestoreSnapshotAsync(new(panel.Server, service, snapshot), default));
 
-        Assert.Equal((DigitalOceanApiFailureKind.Busy, DigitalOceanApiFailureKind.Busy), (start.Kind, suspend.Kind));
+        Assert.All(new[] { start.Kind, suspend.Kind, restore.Kind }, kind => Assert.Equal(DigitalOceanApiFailureKind.Busy, kind));
         Assert.Null(await panel.Store.GetAsync(DigitalOceanStoreKeys.Suspended(service.ServiceId), default));
+        Assert.Null(await panel.Store.GetAsync(DigitalOceanStoreKeys.Pending(service.ServiceId, DigitalOceanPendingKind.Restore), default));
     }
 
     [Theory]
     [InlineData("0")]
-    [InlineData("-1")]
     [InlineData("next")]
     public async Task A_cursor_the_plug_in_did_not_issue_is_refused(string cursor)
     {

@@ -13,15 +13,21 @@ public sealed class FirewallJobTests
     ];
 
     [Fact]
-    public async Task Get_reads_no_rules_from_a_droplet_without_a_firewall()
+    public async Task Get_reads_back_each_field_of_the_droplet_firewall_rules()
     {
         DigitalOceanPanel panel = await DigitalOceanPanel.SharedAsync();
         var service = await panel.CreateAsync();
+        VirtualServerFirewallRule[] rules =
+        [
+            Rules[0],
+            new(VirtualServerFirewallDirection.Outbound, VirtualServerFirewallAction.Accept, VirtualServerFirewallProtocol.Udp, 53, 54, "2001:db8::/32", null),
+        ];
+        await panel.Provider.SetFirewallRulesAsync(new(panel.Server, service, rules), default);
 
-        var rules = await panel.Provider.GetFirewallRulesAsync(panel.Account(service), default);
+        var read = await panel.Provider.GetFirewallRulesAsync(panel.Account(service), default);
 
-        Assert.Equal(PanelOutcome.Done, rules.Outcome);
-        Assert.Empty(rules.Value!);
+        Assert.Equal(PanelOutcome.Done, read.Outcome);
+        Assert.Equal(rules, read.Value);
     }
 
     [Fact]

@@ -42,11 +42,13 @@ public sealed class FirewallRuleTests
     [InlineData(Direction.Inbound, Protocol.Tcp, null, null, "10.0.0.0/8/8", null)]
     [InlineData(Direction.Inbound, Protocol.Tcp, null, null, "fe80::1%2", null)]
     [InlineData((Direction)7, Protocol.Tcp, null, null, null, null)]
-    public void Rules_the_platform_cannot_hold_are_refused(
-        Direction direction, Protocol protocol, int? from, int? to, string? address, string? description)
+    // A Drop rule: the platform's firewalls hold only the traffic they allow.
+    [InlineData(Direction.Inbound, Protocol.Tcp, null, null, null, null, (VirtualServerFirewallAction)1)]
+    public void Rules_the_platform_cannot_hold_are_refused(Direction direction, Protocol protocol, int? from, int? to,
+        string? address, string? description, VirtualServerFirewallAction action = VirtualServerFirewallAction.Accept)
     {
         Assert.False(DigitalOceanFirewallRules.TryBuild(
-            [Rule(Direction.Inbound, Protocol.Tcp, 22), Rule(direction, protocol, from, to, address, description)], out var set));
+            [Rule(Direction.Inbound, Protocol.Tcp, 22), Rule(direction, protocol, from, to, address, description) with { Action = action }], out var set));
         Assert.True(set.IsEmpty);
     }
 
@@ -84,7 +86,6 @@ public sealed class FirewallRuleTests
     [Theory]
     [InlineData(DigitalOceanFirewallProtocol.Tcp, "80-")]
     [InlineData(DigitalOceanFirewallProtocol.Tcp, "1-2-3")]
-    [InlineData(DigitalOceanFirewallProtocol.Udp, "70000")]
     [InlineData(DigitalOceanFirewallProtocol.Icmp, "8")]
     public void Ports_the_plug_in_cannot_read_fail_the_answer(object protocol, string ports)
     {

@@ -48,18 +48,22 @@ public sealed class LifecycleJobTests
     }
 
     [Fact]
-    public async Task Change_of_plan_resizes_and_powers_a_running_droplet_back_on()
+    public async Task Change_of_plan_resizes_and_powers_back_on_only_a_running_droplet()
     {
         DigitalOceanPanel panel = await DigitalOceanPanel.SharedAsync();
         var service = await panel.CreateAsync();
+        var stopped = await panel.CreateAsync();
+        await panel.Provider.StopServerAsync(panel.Account(stopped), default);
 
         var moved = await panel.Provider.ChangePlanAsync(new(panel.Server, service, new("s-2vcpu-4gb", null, null, null), null), default);
         var again = await panel.Provider.ChangePlanAsync(new(panel.Server, service, new("s-2vcpu-4gb", null, null, null), null), default);
+        var movedOff = await panel.Provider.ChangePlanAsync(new(panel.Server, stopped, new("s-2vcpu-4gb", null, null, null), null), default);
 
-        Assert.Equal((PanelOutcome.Done, PanelOutcome.AlreadyDone), (moved.Outcome, again.Outcome));
+        Assert.Equal([PanelOutcome.Done, PanelOutcome.AlreadyDone, PanelOutcome.Done], new[] { moved.Outcome, again.Outcome, movedOff.Outcome });
         var droplet = await panel.DropletAsync(service);
         Assert.Equal(("s-2vcpu-4gb", 80, "active"), (droplet["size_slug"]!.GetValue<string>(),
             droplet["disk"]!.GetValue<int>(), droplet["status"]!.GetValue<string>()));
+        Assert.Equal("off", (await panel.DropletAsync(stopped))["status"]!.GetValue<string>());
     }
 
     [Fact]

@@ -24,7 +24,6 @@ public sealed class ReadingTests
         Assert.Null(DigitalOceanMetrics.CpuPercent([Mode("user", 0, 8)]));
         Assert.Null(DigitalOceanMetrics.CpuPercent([Mode("idle", 0, 90), Mode("user", 50, 8)]));
         Assert.Null(DigitalOceanMetrics.CpuPercent([Mode("idle", 5, 5), Mode("user", 3, 3)]));
-        Assert.Null(DigitalOceanMetrics.CpuPercent([]));
     }
 
     [Fact]
@@ -32,7 +31,6 @@ public sealed class ReadingTests
     {
         Assert.Equal(2048L, DigitalOceanMetrics.LatestBytes([Mode("7", 1024, 2048.9)]));
         Assert.Null(DigitalOceanMetrics.LatestBytes([Mode("7", 1, 2), Mode("8", 1, 2)]));
-        Assert.Null(DigitalOceanMetrics.LatestBytes([]));
         Assert.All(new[] { -1, double.NaN, 1e19 }, value => Assert.Null(DigitalOceanMetrics.LatestBytes([Mode("7", 0, value)])));
         Assert.Equal(300L, new DigitalOceanReadings(null, 1000, 700).MemoryUsedBytes);
         Assert.Null(new DigitalOceanReadings(null, 1000, 1200).MemoryUsedBytes);

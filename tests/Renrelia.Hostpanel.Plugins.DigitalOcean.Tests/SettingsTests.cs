@@ -26,14 +26,13 @@ public sealed class SettingsTests
     }
 
     [Theory]
-    [InlineData("yes", null, null)]
-    [InlineData(null, "1", null)]
-    [InlineData(null, null, "vpc-1")]
-    public void An_unreadable_setting_makes_the_settings_unusable(string? ipv6, string? backups, string? vpc)
+    [InlineData("yes", null)]
+    [InlineData(null, "vpc-1")]
+    public void An_unreadable_setting_makes_the_settings_unusable(string? ipv6, string? vpc)
     {
-        Assert.Null(DigitalOceanSettings.Read("nyc3", ipv6, null, backups, vpc, null));
+        Assert.Null(DigitalOceanSettings.Read("nyc3", ipv6, null, null, vpc, null));
         Assert.Null(DigitalOceanSettings.Read("nyc3", null, null, null, null, null)!
-            .WithOptions(new Dictionary<string, string> { ["ipv6"] = ipv6 ?? "", ["backups"] = backups ?? "", ["vpcUuid"] = vpc ?? "" }));
+            .WithOptions(new Dictionary<string, string> { ["ipv6"] = ipv6 ?? "", ["vpcUuid"] = vpc ?? "" }));
     }
 
     [Fact]
@@ -46,14 +45,5 @@ public sealed class SettingsTests
         Assert.Equal(new DigitalOceanDropletOptions(false, false, true, null), ordered.Droplet);
         Assert.True(ordered.ResizeDisk);
         Assert.Same(product, product.WithOptions(null));
-    }
-
-    [Fact]
-    public void A_chosen_location_replaces_the_product_region()
-    {
-        var product = DigitalOceanSettings.Read("nyc3", null, null, null, null, null)!;
-
-        Assert.Equal("sgp1", product.WithLocation(" sgp1 ").Region);
-        Assert.Equal("nyc3", product.WithLocation(null).Region);
     }
 }

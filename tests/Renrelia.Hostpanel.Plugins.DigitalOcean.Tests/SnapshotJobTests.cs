@@ -94,10 +94,13 @@ public sealed class SnapshotJobTests
         (DigitalOceanPanel panel, PanelService service) = await WithSnapshotAsync("old");
         string id = (await panel.Provider.ListSnapshotsAsync(panel.Account(service), default)).Value![0].Id;
 
+        var foreign = await panel.Provider.DeleteSnapshotAsync(new(panel.Server, await panel.CreateAsync(), id), default);
+        var kept = (await panel.Provider.ListSnapshotsAsync(panel.Account(service), default)).Value!;
         var deleted = await panel.Provider.DeleteSnapshotAsync(new(panel.Server, service, id), default);
         var again = await panel.Provider.DeleteSnapshotAsync(new(panel.Server, service, id), default);
 
-        Assert.Equal((PanelOutcome.Done, PanelOutcome.NotFound), (deleted.Outcome, again.Outcome));
+        Assert.Equal((PanelOutcome.NotFound, PanelOutcome.Done, PanelOutcome.NotFound), (foreign.Outcome, deleted.Outcome, again.Outcome));
+        Assert.Equal(id, Assert.Single(kept).Id);
         Assert.Empty((await panel.Provider.ListSnapshotsAsync(panel.Account(service), default)).Value!);
     }
 
