@@ -112,9 +112,10 @@ internal sealed class DigitalOceanFirewallOperations
         DigitalOceanFailure? failure = firewalls.Failure;
         foreach (var firewall in firewalls.Failure is null ? firewalls.Value! : [])
         {
-            // Once one call has failed, ??= skips the remaining deletes, so later firewalls stay
-            // and only the first failure counts.
-            failure ??= (await api.DeleteFirewallAsync(firewall.Id, ct)).Failure;
+            // Each firewall is deleted even after a failed delete; a failure other than not-found
+            // outranks a missing firewall, so it is still logged.
+            var deleteFailure = (await api.DeleteFirewallAsync(firewall.Id, ct)).Failure;
+            if (failure is null or DigitalOceanFailure.NotFound) failure = deleteFailure ?? failure;
         }
         // A missing firewall is not worth a warning; any other failure, from the lookup or a
         // delete, is logged but not returned.
