@@ -44,7 +44,7 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
         // droplet it creates.
         var filter = new[] { Pair("tag_name", DigitalOceanTags.ForService(serviceId)) };
         DigitalOceanResult<IReadOnlyList<DigitalOceanDroplet>> all = await ReadAllAsync<DigitalOceanDropletsWire, DigitalOceanDroplet>(
-            "find droplets", "droplets", filter, DigitalOceanWireMapper.ToDropletPage, ct);
+            "find droplets", DigitalOceanPaths.Droplets, filter, DigitalOceanWireMapper.ToDropletPage, ct);
         if (all.Failure != null) return DigitalOceanResult<IReadOnlyList<DigitalOceanDroplet>>.Fail(all.Failure.Value);
         // The tag filter alone does not decide ownership. Only droplets whose tags pass IsOwnedBy
         // for this service are kept, so an empty list is a success, not NotFound.
@@ -58,7 +58,7 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
     {
         // A single page with the caller's page and size. The mapper is given the page number so it
         // can say whether another page follows.
-        DigitalOceanCall call = DigitalOceanCall.Get("list droplets", "droplets", PageQuery(page, perPage));
+        DigitalOceanCall call = DigitalOceanCall.Get("list droplets", DigitalOceanPaths.Droplets, PageQuery(page, perPage));
         DigitalOceanResult<DigitalOceanDropletsWire> r = await _sender.SendAsync<DigitalOceanDropletsWire>(call, ct);
         return r.Failure != null
             ? DigitalOceanResult<DigitalOceanPage<DigitalOceanDroplet>>.Fail(r.Failure.Value)
@@ -67,17 +67,17 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
     }
 
     public Task<DigitalOceanResult<IReadOnlyList<VirtualServerPlan>>> ListPlansAsync(string? region, CancellationToken ct)
-        => ReadAllAsync<DigitalOceanSizesWire, VirtualServerPlan>("list sizes", "sizes", [],
+        => ReadAllAsync<DigitalOceanSizesWire, VirtualServerPlan>("list sizes", DigitalOceanPaths.Sizes, [],
             (wire, page) => DigitalOceanWireMapper.ToPlanPage(wire, page, region), ct);
 
     public async Task<DigitalOceanResult<IReadOnlyList<VirtualServerLocation>>> ListLocationsAsync(CancellationToken ct)
     {
-        DigitalOceanResult<IReadOnlyList<VirtualServerLocation>> regions = await ReadAllAsync<DigitalOceanRegionsWire, VirtualServerLocation>("list regions", "regions",
+        DigitalOceanResult<IReadOnlyList<VirtualServerLocation>> regions = await ReadAllAsync<DigitalOceanRegionsWire, VirtualServerLocation>("list regions", DigitalOceanPaths.Regions,
             [], DigitalOceanWireMapper.ToLocationPage, ct);
         if (regions.Failure != null) return DigitalOceanResult<IReadOnlyList<VirtualServerLocation>>.Fail(regions.Failure.Value);
         // Sizes are read only after the regions read succeeds. Either failure fails the whole
         // list.
-        DigitalOceanResult<IReadOnlyList<DigitalOceanSizeWire>> sizes = await ReadAllAsync<DigitalOceanSizesWire, DigitalOceanSizeWire>("list sizes", "sizes", [],
+        DigitalOceanResult<IReadOnlyList<DigitalOceanSizeWire>> sizes = await ReadAllAsync<DigitalOceanSizesWire, DigitalOceanSizeWire>("list sizes", DigitalOceanPaths.Sizes, [],
             DigitalOceanWireMapper.ToSizeWirePage, ct);
         if (sizes.Failure != null) return DigitalOceanResult<IReadOnlyList<VirtualServerLocation>>.Fail(sizes.Failure.Value);
         // Regions are made unique by Id. Each one gets the names of the sizes that ToPlan maps for
@@ -111,7 +111,7 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
         // one.
         var filter = new[] { Pair("type", "distribution") };
         DigitalOceanResult<IReadOnlyList<VirtualServerImage>> list = await ReadAllAsync<DigitalOceanImagesWire, VirtualServerImage>(
-            "list images", "images", filter, DigitalOceanWireMapper.ToImagePage, ct);
+            "list images", DigitalOceanPaths.Images, filter, DigitalOceanWireMapper.ToImagePage, ct);
         return list.Failure != null
             ? DigitalOceanResult<IReadOnlyList<VirtualServerImage>>.Fail(list.Failure.Value)
             : DigitalOceanResult<IReadOnlyList<VirtualServerImage>>.Accept(
@@ -141,7 +141,7 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
             droplet.ImageSlug, [DigitalOceanTags.ForService(droplet.ServiceId)],
             droplet.Options.Ipv6, droplet.Options.Monitoring, droplet.Options.Backups, droplet.Options.VpcUuid,
             droplet.UserData);
-        DigitalOceanCall call = DigitalOceanCall.Order("create droplet", "droplets", body);
+        DigitalOceanCall call = DigitalOceanCall.Order("create droplet", DigitalOceanPaths.Droplets, body);
         DigitalOceanResult<DigitalOceanCreateReplyWire> result = await _sender.SendAsync<DigitalOceanCreateReplyWire>(call, ct);
         if (result.Failure != null)
             return DigitalOceanResult<DigitalOceanDroplet>.Fail(result.Failure.Value);
@@ -213,11 +213,11 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
         // The three reads run one after another. Each one that fails yields an empty series, so
         // the readings are always accepted, even when all three fail.
         DigitalOceanMetricsWire cpu = await ReadMetricsAsync("read processor time",
-            "monitoring/metrics/droplet/cpu", window, ct);
+            DigitalOceanPaths.CpuMetrics, window, ct);
         DigitalOceanMetricsWire total = await ReadMetricsAsync("read total memory",
-            "monitoring/metrics/droplet/memory_total", window, ct);
+            DigitalOceanPaths.MemoryTotalMetrics, window, ct);
         DigitalOceanMetricsWire available = await ReadMetricsAsync("read available memory",
-            "monitoring/metrics/droplet/memory_available", window, ct);
+            DigitalOceanPaths.MemoryAvailableMetrics, window, ct);
         // Processor series are told apart by the "mode" label, and memory series by "host_id".
         IReadOnlyList<DigitalOceanMetricSeries> cpuSeries = DigitalOceanWireMapper.ToSeries(cpu, "mode");
         IReadOnlyList<DigitalOceanMetricSeries> totalSeries = DigitalOceanWireMapper.ToSeries(total, "host_id");
@@ -274,13 +274,13 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
         => _waiter.ReadStateAsync(actionId, ct);
 
     public Task<DigitalOceanResult<IReadOnlyList<DigitalOceanFirewall>>> FindFirewallsAsync(string name, CancellationToken ct)
-        => ReadAllAsync<DigitalOceanFirewallsWire, DigitalOceanFirewall>("list firewalls", "firewalls", [],
+        => ReadAllAsync<DigitalOceanFirewallsWire, DigitalOceanFirewall>("list firewalls", DigitalOceanPaths.Firewalls, [],
             (wire, page) => DigitalOceanFirewallMapper.ToPage(wire, page, name), ct);
 
     public async Task<DigitalOceanResult> CreateFirewallAsync(string name, long dropletId,
         DigitalOceanFirewallRuleSet rules, CancellationToken ct)
     {
-        DigitalOceanCall call = DigitalOceanCall.Order("create firewall", "firewalls",
+        DigitalOceanCall call = DigitalOceanCall.Order("create firewall", DigitalOceanPaths.Firewalls,
             DigitalOceanFirewallMapper.ToBody(name, dropletId, rules));
         DigitalOceanResult<DigitalOceanFirewallEnvelopeWire> result = await _sender.SendAsync<DigitalOceanFirewallEnvelopeWire>(call, ct);
         // The reply body is read only to check it. On success nothing from it is kept.

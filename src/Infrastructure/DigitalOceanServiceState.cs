@@ -79,7 +79,7 @@ internal sealed class DigitalOceanServiceState : IDigitalOceanServiceState
         if (marked)
         {
             // The value only marks presence.
-            await _store.SetAsync(key, "1", ct);
+            await _store.SetAsync(key, DigitalOceanStoreKeys.Marked, ct);
 
             return;
         }

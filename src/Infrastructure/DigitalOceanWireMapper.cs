@@ -253,7 +253,7 @@ internal static class DigitalOceanWireMapper
         // Only public networks are looked at. An address that the parser rejects is skipped, and
         // the next public one is tried.
         return (networks ?? Array.Empty<DigitalOceanNetworkWire>())
-            .Where(static network => network.Type == "public")
+            .Where(static network => network.Type == DigitalOceanAddresses.PublicType)
             .Select(network => parse(network.IpAddress))
             .FirstOrDefault(static address => address is not null);
     }
