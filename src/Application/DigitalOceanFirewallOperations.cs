@@ -59,15 +59,15 @@ internal sealed class DigitalOceanFirewallOperations
             return PanelActionResult.Refused(PanelRefusalReason.InvalidCommand);
         }
 
-        var droplet = await DigitalOceanDropletAccess.LoadAsync(api, context.Service, ct);
-        if (droplet.Failure is { } dropletFailed)
+        var loaded = await DigitalOceanDropletAccess.LoadAsync(api, context.Service, ct);
+        if (loaded.Failure is { } dropletFailed)
         {
             return DigitalOceanDropletAccess.ActionFor(dropletFailed);
         }
 
         var serviceId = context.Service.ServiceId;
-        var droplet_ = droplet.Value!;
-        var firewall = await FindOwnAsync(api, serviceId, droplet_.Id, ct);
+        var droplet = loaded.Value!;
+        var firewall = await FindOwnAsync(api, serviceId, droplet.Id, ct);
         if (firewall.Failure is { } missing && missing is not DigitalOceanFailure.NotFound)
         {
             return PanelActionResult.Refused(DigitalOceanErrors.ToRefusal(missing));
@@ -78,7 +78,7 @@ internal sealed class DigitalOceanFirewallOperations
         {
             return wanted.IsEmpty
                 ? await ForgetAsync(serviceId, ct)
-                : await CreateAsync(api, serviceId, droplet_.Id, wanted, ct);
+                : await CreateAsync(api, serviceId, droplet.Id, wanted, ct);
         }
 
         var own = firewall.Value!;
@@ -93,7 +93,7 @@ internal sealed class DigitalOceanFirewallOperations
             return PanelActionResult.AlreadyDone();
         }
 
-        var replaced = await api.ReplaceFirewallAsync(own.Id, own.Name, droplet_.Id, wanted, ct);
+        var replaced = await api.ReplaceFirewallAsync(own.Id, own.Name, droplet.Id, wanted, ct);
         return replaced.Failure is { } replaceFailed
             ? PanelActionResult.Refused(DigitalOceanErrors.ToRefusal(replaceFailed))
             : PanelActionResult.Done();

@@ -10,7 +10,7 @@ namespace Renrelia.Hostpanel.Plugins.DigitalOcean.Application;
 /// <param name="Plan">The size slug the operator asked for.</param>
 /// <param name="GrowDisk">Whether the operator asked for the move to grow the disk.</param>
 /// <param name="WasRunning">Whether the droplet was powered on when the move was applied.</param>
-/// <param name="Marked">Whether this slug was this service's pending move when it was applied.</param>
+/// <param name="Marked">Whether the service was already marked as awaiting a power-on when the move was applied.</param>
 internal sealed record DigitalOceanPlanMove(
     DigitalOceanDroplet Droplet,
     int                 ServiceId,

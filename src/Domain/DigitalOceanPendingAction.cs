@@ -77,17 +77,17 @@ internal sealed record DigitalOceanPendingAction(
         // time field.
         if (actionId > 0)
         {
-            var unlisted = parts.Length == 2;
-            // Here unlisted is true when there is no third field. Any third field other than the
+            var listed = parts.Length == 2;
+            // Listed is true when there is no third field. Any third field other than the
             // unlisted word is refused.
-            if (!unlisted && parts[2] != UnlistedWord)
+            if (!listed && parts[2] != UnlistedWord)
             {
                 return false;
             }
 
             // The digest is kept as written. IsFor compares it ordinally with a lowercase digest,
             // so an uppercase stored digest never matches.
-            action = new DigitalOceanPendingAction(actionId, parts[1], Unlisted: !unlisted);
+            action = new DigitalOceanPendingAction(actionId, parts[1], Unlisted: !listed);
             return true;
         }
         // An identifier of zero is an intent and needs epoch seconds as its third field. Values

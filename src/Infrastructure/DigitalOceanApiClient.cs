@@ -31,10 +31,10 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
     public async Task<DigitalOceanResult<DigitalOceanDroplet>> GetDropletAsync(long id, CancellationToken ct)
     {
         DigitalOceanCall call = DigitalOceanCall.Get("get droplet", DigitalOceanPaths.Droplet(id), []);
-        DigitalOceanResult<DigitalOceanDropletEnvelopeWire> r = await _sender.SendAsync<DigitalOceanDropletEnvelopeWire>(call, ct);
-        return r.Failure != null
-            ? DigitalOceanResult<DigitalOceanDroplet>.Fail(r.Failure.Value)
-            : DigitalOceanResult<DigitalOceanDroplet>.Accept(DigitalOceanWireMapper.ToDroplet(r.Value.Droplet));
+        DigitalOceanResult<DigitalOceanDropletEnvelopeWire> result = await _sender.SendAsync<DigitalOceanDropletEnvelopeWire>(call, ct);
+        return result.Failure != null
+            ? DigitalOceanResult<DigitalOceanDroplet>.Fail(result.Failure.Value)
+            : DigitalOceanResult<DigitalOceanDroplet>.Accept(DigitalOceanWireMapper.ToDroplet(result.Value.Droplet));
     }
 
     public async Task<DigitalOceanResult<IReadOnlyList<DigitalOceanDroplet>>> ListServiceDropletsAsync(int serviceId,
@@ -59,11 +59,11 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
         // A single page with the caller's page and size. The mapper is given the page number so it
         // can say whether another page follows.
         DigitalOceanCall call = DigitalOceanCall.Get("list droplets", DigitalOceanPaths.Droplets, PageQuery(page, perPage));
-        DigitalOceanResult<DigitalOceanDropletsWire> r = await _sender.SendAsync<DigitalOceanDropletsWire>(call, ct);
-        return r.Failure != null
-            ? DigitalOceanResult<DigitalOceanPage<DigitalOceanDroplet>>.Fail(r.Failure.Value)
+        DigitalOceanResult<DigitalOceanDropletsWire> result = await _sender.SendAsync<DigitalOceanDropletsWire>(call, ct);
+        return result.Failure != null
+            ? DigitalOceanResult<DigitalOceanPage<DigitalOceanDroplet>>.Fail(result.Failure.Value)
             : DigitalOceanResult<DigitalOceanPage<DigitalOceanDroplet>>.Accept(
-                DigitalOceanWireMapper.ToDropletPage(r.Value, page));
+                DigitalOceanWireMapper.ToDropletPage(result.Value, page));
     }
 
     public Task<DigitalOceanResult<IReadOnlyList<VirtualServerPlan>>> ListPlansAsync(string? region, CancellationToken ct)
@@ -353,9 +353,9 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
             // The caller's filter pairs go first and the paging pairs follow. The filter is sent
             // again with every page.
             DigitalOceanCall call = DigitalOceanCall.Get(operation, path, [.. filter, ..PageQuery(page, 200)]);
-            DigitalOceanResult<TWire> r = await _sender.SendAsync<TWire>(call, ct);
-            if (r.Failure != null) return DigitalOceanResult<IReadOnlyList<TItem>>.Fail(r.Failure.Value);
-            DigitalOceanPage<TItem> one = read(r.Value, page);
+            DigitalOceanResult<TWire> result = await _sender.SendAsync<TWire>(call, ct);
+            if (result.Failure != null) return DigitalOceanResult<IReadOnlyList<TItem>>.Fail(result.Failure.Value);
+            DigitalOceanPage<TItem> one = read(result.Value, page);
             items.AddRange(one.Items);
             if (one.NextPage == null)
                 return DigitalOceanResult<IReadOnlyList<TItem>>.Accept(items);

@@ -8,7 +8,7 @@ namespace Renrelia.Hostpanel.Plugins.DigitalOcean.Infrastructure.Dtos;
 /// exactly — snake_case on the JSON side, PascalCase on the C# side via
 /// <see cref="JsonPropertyNameAttribute"/>. Keeping the wire shape
 /// distinct from the domain
-/// <c>DigitalOceanDropletDetail</c> lets the adapter rename or reshape the
+/// <c>DigitalOceanDroplet</c> lets the adapter rename or reshape the
 /// domain type without breaching the API contract.
 /// </summary>
 /// <param name="Id">Numeric DigitalOcean id; never reused.</param>
