@@ -36,9 +36,7 @@ internal sealed record DigitalOceanNewDroplet(
         // The user-data is never appended, so anything that prints this record shows only the
         // mask.
         builder.Append(", UserData = ").Append("***");
-        // The cast selects the object overload of Append, which writes the options through their
-        // own ToString.
-        builder.Append(", Options = ").Append((object)Options);
+        builder.Append(", Options = ").Append(Options);
         return true;
     }
 }

@@ -81,14 +81,14 @@ internal sealed class DigitalOceanApiClient : IDigitalOceanApi
             DigitalOceanWireMapper.ToSizeWirePage, ct);
         if (sizes.Failure != null) return DigitalOceanResult<IReadOnlyList<VirtualServerLocation>>.Fail(sizes.Failure.Value);
         // Regions are made unique by Id. Each one gets the names of the sizes that ToPlan maps for
-        // that region. The null-forgiving operator only silences the compiler: OfType drops the
-        // sizes that map to null. Names are made unique with ordinal comparison.
+        // that region. OfType drops the sizes that map to null. Names are made unique with
+        // ordinal comparison.
         IReadOnlyList<VirtualServerLocation> locations = [.. regions.Value
             .DistinctBy(location => location.Id)
             .Select(location => location with
             {
                 AvailablePlans = [.. sizes.Value
-                    .Select(size => DigitalOceanWireMapper.ToPlan(size, location.Id)!)
+                    .Select(size => DigitalOceanWireMapper.ToPlan(size, location.Id))
                     .OfType<VirtualServerPlan>()
                     .Select(plan => plan.Name)
                     .Distinct(StringComparer.Ordinal)]

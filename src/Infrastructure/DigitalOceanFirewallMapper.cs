@@ -69,7 +69,7 @@ internal static class DigitalOceanFirewallMapper
         var otherIsAddressScoped = other?.Addresses is { Count: >0 }
             && other.Tags is not { Count: >0 } && other.LoadBalancerUids is not { Count: >0 };
         return protocol is { } value && allow && !string.IsNullOrEmpty(wire.Ports) && otherIsAddressScoped
-            ? new DigitalOceanFirewallRule(value, wire.Ports!, other?.Addresses ?? [])
+            ? new DigitalOceanFirewallRule(value, wire.Ports, other?.Addresses ?? [])
             : null;
     }
 

@@ -95,7 +95,7 @@ internal static class DigitalOceanWireMapper
     {
         return new DigitalOceanPage<VirtualServerPlan>(
             (wire.Sizes ?? Array.Empty<DigitalOceanSizeWire>())
-            .Select((DigitalOceanSizeWire size) => ToPlan(size, region))
+            .Select(size => ToPlan(size, region))
             .OfType<VirtualServerPlan>()
             .ToList(),
             NextPage(wire.Links, page),
@@ -121,7 +121,7 @@ internal static class DigitalOceanWireMapper
     {
         return new DigitalOceanPage<VirtualServerLocation>(
             (wire.Regions ?? Array.Empty<DigitalOceanRegionWire>())
-            .Select<DigitalOceanRegionWire, VirtualServerLocation?>(ToLocation)
+            .Select(ToLocation)
             .OfType<VirtualServerLocation>()
             .ToList(),
             NextPage(wire.Links, page),
@@ -185,13 +185,13 @@ internal static class DigitalOceanWireMapper
         // The boundary is inclusive: an action started exactly at since is kept. Rows without a
         // positive id or with a type other than "rebuild" are dropped.
         return (wire.Actions ?? Array.Empty<DigitalOceanActionWire>())
-            .Where((DigitalOceanActionWire action) => action.Id > 0
+            .Where(action => action.Id > 0
                 && action.Type == "rebuild" && (!DateTimeOffset.TryParse(
                     action.StartedAt,
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal,
                     out DateTimeOffset started) || started >= since))
-            .Select((DigitalOceanActionWire action) => new DigitalOceanStartedAction(
+            .Select(action => new DigitalOceanStartedAction(
                 action.Id,
                 DigitalOceanActionStates.Parse(action.Status)))
             .ToList();
