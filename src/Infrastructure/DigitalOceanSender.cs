@@ -58,7 +58,7 @@ internal sealed class DigitalOceanSender
     }
 
     /// <summary>
-    /// Gửi yêu cầu và đọc phần thân JSON thành <typeparamref name="TWire"/>.
+    /// Sends the request and reads the JSON body as <typeparamref name="TWire"/>.
     /// An answer that arrives but cannot be read is thrown as an invalid answer.
     /// </summary>
     public async Task<DigitalOceanResult<TWire>> SendAsync<TWire>(DigitalOceanCall call, CancellationToken ct)
@@ -74,9 +74,8 @@ internal sealed class DigitalOceanSender
     }
 
     /// <summary>
-    /// Gửi yêu cầu và chỉ xét đến trạng thái — cho các câu trả lời không có phần thân (ví dụ
-    /// DELETE 204). Xem <see cref="SendAsync{TWire}"/> để biết cách phân loại các
-    /// lỗi.
+    /// Sends the request and looks only at the status, for answers without a body (for example
+    /// DELETE 204). See <see cref="SendAsync{TWire}"/> for how failures are classified.
     /// </summary>
     public async Task<DigitalOceanResult> SendEmptyAsync(DigitalOceanCall call, CancellationToken ct)
     {

@@ -11,7 +11,7 @@ internal static class DigitalOceanPolling
     public const int IntervalSeconds = 2;
 
     /// <summary>
-    /// Deadline of a single journey, in seconds. The value is 180.
+    /// Deadline of a single wait, in seconds. The value is 180.
     /// </summary>
     public const int DeadlineSeconds = 180;
 
@@ -31,7 +31,7 @@ internal static class DigitalOceanPolling
     public static readonly TimeSpan Interval = TimeSpan.FromSeconds(IntervalSeconds);
 
     /// <summary>
-    /// The deadline of a single journey. The value is 180 seconds.
+    /// The deadline of a single wait. The value is 180 seconds.
     /// </summary>
     public static readonly TimeSpan Deadline = TimeSpan.FromSeconds(DeadlineSeconds);
 
