@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 using Renrelia.Hostpanel.Plugins.DigitalOcean.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.DigitalOcean.Domain.Exceptions;
 using Hostpanel.Sdk.Plugins.Enums;
@@ -171,10 +174,10 @@ internal static class DigitalOceanFirewallRules
             return false;
         }
 
-        var first = from.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        var first = from.ToString(CultureInfo.InvariantCulture);
         // 80 with no last port, or with 80 as the last port, gives "80"; 8000 to 8080 gives
         // "8000-8080". Since MinPort is 1, a built port is never "0", the all-ports declaration.
-        ports = toPort is null || toPort == from ? first : $"{first}{RangeSeparator}{toPort.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
+        ports = toPort is null || toPort == from ? first : $"{first}{RangeSeparator}{toPort.Value.ToString(CultureInfo.InvariantCulture)}";
         return true;
     }
 
@@ -202,13 +205,13 @@ internal static class DigitalOceanFirewallRules
             return true;
         }
 
-        var maximum = ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? MaxIpv4Prefix : MaxIpv6Prefix;
-        if (!int.TryParse(halves[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var prefix) || prefix > maximum)
+        var maximum = ip.AddressFamily == AddressFamily.InterNetwork ? MaxIpv4Prefix : MaxIpv6Prefix;
+        if (!int.TryParse(halves[1], NumberStyles.None, CultureInfo.InvariantCulture, out var prefix) || prefix > maximum)
         {
             return false;
         }
 
-        addresses = [ip + "/" + prefix.ToString(System.Globalization.CultureInfo.InvariantCulture)];
+        addresses = [ip + "/" + prefix.ToString(CultureInfo.InvariantCulture)];
         return true;
     }
 
@@ -217,17 +220,17 @@ internal static class DigitalOceanFirewallRules
     /// The framework also accepts shortened IPv4 forms such as <c>10.1</c>, so an IPv4 address must be
     /// written with three dots and an IPv6 address with a colon; an address with a scope id is refused.
     /// </remarks>
-    private static bool TryIp(string text, out System.Net.IPAddress ip)
+    private static bool TryIp(string text, out IPAddress ip)
     {
-        ip = System.Net.IPAddress.None;
+        ip = IPAddress.None;
 
-        if (!System.Net.IPAddress.TryParse(text, out var parsed) || text.Contains('%'))
+        if (!IPAddress.TryParse(text, out var parsed) || text.Contains('%'))
         {
             return false;
         }
 
         // "10.1" parses as an IPv4 address but has one dot, so it is refused.
-        var familyIsAsWritten = parsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+        var familyIsAsWritten = parsed.AddressFamily == AddressFamily.InterNetwork
             ? text.Count(character => character == '.') == Ipv4DotCount
             : text.Contains(':');
 
@@ -274,7 +277,7 @@ internal static class DigitalOceanFirewallRules
         // A part that does not parse becomes 0, which the range check below refuses. "8000-8080"
         // reads as (8000, 8080), "80" as (80, null), and "80-" is refused.
         var parsed = rule.Ports.Split(RangeSeparator)
-            .Select(part => int.TryParse(part, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var port) ? port : 0)
+            .Select(part => int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out var port) ? port : 0)
             .ToList();
 
         // ICMP rules never carry ports, and more than two parts is not a range.
