@@ -31,7 +31,7 @@ internal sealed class DigitalOceanFirewallOperations
             return DigitalOceanDropletAccess.ValueFor<IReadOnlyList<VirtualServerFirewallRule>>(dropletFailed);
         }
 
-        var firewall = await FindOwnAsync(api, service.ServiceId, droplet.Value!.Id, ct);
+        var firewall = await FindOwnAsync(api, service.ServiceId, droplet.Value.Id, ct);
         if (firewall.Failure is DigitalOceanFailure.NotFound)
         {
             return ValueResult<IReadOnlyList<VirtualServerFirewallRule>, PanelRefusalReason>.Done([]);
@@ -45,7 +45,7 @@ internal sealed class DigitalOceanFirewallOperations
 
         // GetAsync throws on an unreadable rule instead of refusing.
         return ValueResult<IReadOnlyList<VirtualServerFirewallRule>, PanelRefusalReason>.Done(
-            DigitalOceanFirewallRules.ToHost(firewall.Value!.Rules
+            DigitalOceanFirewallRules.ToHost(firewall.Value.Rules
                 ?? throw new DigitalOceanApiException(DigitalOceanApiFailureKind.InvalidAnswer,
                     "the firewall holds a rule the plugin cannot describe")));
     }
@@ -66,7 +66,7 @@ internal sealed class DigitalOceanFirewallOperations
         }
 
         var serviceId = context.Service.ServiceId;
-        var droplet = loaded.Value!;
+        var droplet = loaded.Value;
         var firewall = await FindOwnAsync(api, serviceId, droplet.Id, ct);
         if (firewall.Failure is { } missing && missing is not DigitalOceanFailure.NotFound)
         {
@@ -81,7 +81,7 @@ internal sealed class DigitalOceanFirewallOperations
                 : await CreateAsync(api, serviceId, droplet.Id, wanted, ct);
         }
 
-        var own = firewall.Value!;
+        var own = firewall.Value;
         if (wanted.IsEmpty)
         {
             return await DeleteOwnAsync(api, own, serviceId, ct);
@@ -110,7 +110,7 @@ internal sealed class DigitalOceanFirewallOperations
 
         var firewalls = await api.FindFirewallsAsync(DigitalOceanFirewallNames.ForService(serviceId), ct);
         DigitalOceanFailure? failure = firewalls.Failure;
-        foreach (var firewall in firewalls.Failure is null ? firewalls.Value! : [])
+        foreach (var firewall in firewalls.Failure is null ? firewalls.Value : [])
         {
             // Each firewall is deleted even after a failed delete; a failure other than not-found
             // outranks a missing firewall, so it is still logged.
@@ -135,7 +135,7 @@ internal sealed class DigitalOceanFirewallOperations
         }
         // A firewall counts as the service's own only if it carries the service's name and is
         // attached to this droplet; the first such match wins.
-        var own = firewalls.Value!.FirstOrDefault(firewall => firewall.DropletIds.Contains(dropletId));
+        var own = firewalls.Value.FirstOrDefault(firewall => firewall.DropletIds.Contains(dropletId));
         return own is not null
             ? DigitalOceanResult<DigitalOceanFirewall>.Accept(own)
             : DigitalOceanResult<DigitalOceanFirewall>.Fail(DigitalOceanFailure.NotFound);

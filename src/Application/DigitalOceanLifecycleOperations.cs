@@ -104,7 +104,7 @@ internal sealed class DigitalOceanLifecycleOperations
         // shrinking can be decided.
         if (settings is null) return PanelActionResult.Refused(PanelRefusalReason.RefusedByPanel);
 
-        var droplet = current.Value!;
+        var droplet = current.Value;
         var serviceId = context.Service.ServiceId;
 
         // This is checked before anything powers the droplet off or on.

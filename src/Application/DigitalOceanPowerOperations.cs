@@ -42,7 +42,7 @@ internal sealed class DigitalOceanPowerOperations
         }
 
         // Value is taken to be present whenever Failure is null.
-        DigitalOceanDroplet droplet = loaded.Value!;
+        DigitalOceanDroplet droplet = loaded.Value;
         // Checked after a failed load is reported but before the status check, so a suspended
         // service is refused even when its droplet is already running.
         if (await this._state.IsSuspendedAsync(service.ServiceId, ct))
@@ -80,7 +80,7 @@ internal sealed class DigitalOceanPowerOperations
             return DigitalOceanDropletAccess.ActionFor(failure);
         }
 
-        DigitalOceanDroplet droplet = loaded.Value!;
+        DigitalOceanDroplet droplet = loaded.Value;
         // Stop has no suspension check: powering off stays allowed while suspended.
         if (droplet.Status == DigitalOceanDropletStatus.Off)
         {
@@ -110,7 +110,7 @@ internal sealed class DigitalOceanPowerOperations
             return DigitalOceanDropletAccess.ActionFor(failure);
         }
 
-        DigitalOceanDroplet droplet = loaded.Value!;
+        DigitalOceanDroplet droplet = loaded.Value;
         // Suspension is refused before the droplet's state is looked at, so a suspended service
         // gets ServiceSuspended rather than GuestNotRunning.
         if (await this._state.IsSuspendedAsync(service.ServiceId, ct))
@@ -150,7 +150,7 @@ internal sealed class DigitalOceanPowerOperations
             return DigitalOceanDropletAccess.ActionFor(failure);
         }
 
-        DigitalOceanDroplet droplet = loaded.Value!;
+        DigitalOceanDroplet droplet = loaded.Value;
         DigitalOceanDropletAccess.RequireSettled(droplet);
 
         var changed = false;

@@ -59,7 +59,7 @@ public sealed class DigitalOceanProvisioningProvider
         _time = time;
         // One state object over the store is shared by every operation group, so what one group
         // records for a service is what the others read back.
-        var state = new Infrastructure.DigitalOceanServiceState(store);
+        var state = new DigitalOceanServiceState(store);
         _power = new DigitalOceanPowerOperations(logger, state);
         _firewalls = new DigitalOceanFirewallOperations(logger, state);
         // Lifecycle operations receive the firewall operations, so _firewalls must be constructed

@@ -42,7 +42,7 @@ internal sealed class DigitalOceanReadOperations
             return DigitalOceanDropletAccess.ValueFor<VirtualServerUsage>(refused);
         }
 
-        var droplet = resolved.Value!;
+        var droplet = resolved.Value;
         // Suspension is read from the panel's state, since the droplet itself does not report it.
         var suspended = await _state.IsSuspendedAsync(service.ServiceId, ct);
 
@@ -56,9 +56,9 @@ internal sealed class DigitalOceanReadOperations
             // A failed reading leaves the values null and still returns usage instead of refusing.
             if (read.Failure is null)
             {
-                cpu = read.Value!.CpuPercent;
-                used = read.Value!.MemoryUsedBytes;
-                memory = read.Value!.MemoryTotalBytes;
+                cpu = read.Value.CpuPercent;
+                used = read.Value.MemoryUsedBytes;
+                memory = read.Value.MemoryTotalBytes;
             }
         }
 
@@ -83,7 +83,7 @@ internal sealed class DigitalOceanReadOperations
         var listed = await api.ListImagesAsync(ct);
         return listed.Failure is { } refused
             ? ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Refused(DigitalOceanErrors.ToRefusal(refused))
-            : ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Done(listed.Value!);
+            : ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Done(listed.Value);
     }
 
     public async Task<ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>> ListPlansAsync(
@@ -94,7 +94,7 @@ internal sealed class DigitalOceanReadOperations
         var listed = await api.ListPlansAsync(region, ct);
         return listed.Failure is { } refused
             ? ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Refused(DigitalOceanErrors.ToRefusal(refused))
-            : ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Done(listed.Value!);
+            : ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Done(listed.Value);
     }
 
     public async Task<ValueResult<IReadOnlyList<VirtualServerLocation>, PanelRefusalReason>> ListLocationsAsync(
@@ -104,7 +104,7 @@ internal sealed class DigitalOceanReadOperations
         var listed = await api.ListLocationsAsync(ct);
         return listed.Failure is { } refused
             ? ValueResult<IReadOnlyList<VirtualServerLocation>, PanelRefusalReason>.Refused(DigitalOceanErrors.ToRefusal(refused))
-            : ValueResult<IReadOnlyList<VirtualServerLocation>, PanelRefusalReason>.Done(listed.Value!);
+            : ValueResult<IReadOnlyList<VirtualServerLocation>, PanelRefusalReason>.Done(listed.Value);
     }
 
     public async Task<PanelAccountListResult> ListServersAsync(
@@ -129,7 +129,7 @@ internal sealed class DigitalOceanReadOperations
         }
 
         var accounts = new List<PanelAccount>();
-        foreach (var droplet in listed.Value!.Items)
+        foreach (var droplet in listed.Value.Items)
         {
             accounts.Add(new PanelAccount(
                 droplet.Reference,
@@ -155,7 +155,7 @@ internal sealed class DigitalOceanReadOperations
             // result.
             return listed.Failure switch
             {
-                null => PanelConnectionTestResult.Connected(null, listed.Value!.Total),
+                null => PanelConnectionTestResult.Connected(null, listed.Value.Total),
                 DigitalOceanFailure.AccessDenied => PanelConnectionTestResult.Failed(PanelConnectionOutcome.CredentialsRejected),
                 DigitalOceanFailure.Rejected or DigitalOceanFailure.NotFound => PanelConnectionTestResult.Failed(PanelConnectionOutcome.Unexpected),
                 _ => throw new ArgumentOutOfRangeException(nameof(listed), listed.Failure, "Not a defined failure."),
